@@ -13,9 +13,9 @@ namespace StreamOverlay
 {
     public partial class AboutDialog : Window
     {
-        public Plugin Plugin { get; set; }
+        public LibStreamOverlay.Plugins.Plugin Plugin { get; set; }
 
-        public AboutDialog(Plugin plug)
+        public AboutDialog(LibStreamOverlay.Plugins.Plugin plug)
         {
             Plugin = plug;
             // DataContext is set before InitializeComponent so the header labels bind to
@@ -138,7 +138,7 @@ namespace StreamOverlay
                     {
                         MainWindow.LogEntries.Insert(0, new LogEntry {
                             DateTime = DateTime.Now,
-                            Level = LogLevel.ERROR,
+                            Level = LogLevel.Error,
                             Message = $"Failed to load info page {info.Name}",
                             Plugin = Plugin.PluginAttribute
                         });

@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 using WpfMessageBox = System.Windows.MessageBox;
+using LogLevel = LibStreamOverlay.PluginInterface.LogLevel;
 
 namespace StreamOverlay {
     public partial class MainWindow : Window, ILoggerImp {
@@ -45,13 +46,14 @@ namespace StreamOverlay {
             LoadPlugins();
 
             try {
-                // Only a SocketException is caught, so a busy port is logged and the window still
-                // opens with every plugin loaded.
+                // Only an InvalidOperationException is caught, which Start throws around the
+                // SocketException of a busy port, so it is logged and the window still opens with
+                // every plugin loaded.
                 LibStreamOverlay.Plugins.Plugin.Server.Start();
                 // Inserted directly rather than through LogMessage, since this already runs on the
                 // UI thread. Index 0 keeps the newest entry at the top.
                 LogEntries.Insert(0, new LogEntry() { DateTime = DateTime.Now, Plugin = null, Level = LogLevel.Info, Message = $"Websocket server running on {LibStreamOverlay.Plugins.Plugin.Server.Address}:{LibStreamOverlay.Plugins.Plugin.Server.Port}" });
-            } catch (SocketException e) {
+            } catch (InvalidOperationException e) {
                 LogMessage(null, LogLevel.Error, $"Failed to launch WebSocket server;\n{e.Message}");
             }
         }
@@ -325,7 +327,7 @@ namespace StreamOverlay {
                         plugin.Enable();
                     }
                     LogEntries.Insert(0, new LogEntry() { DateTime = DateTime.Now, Plugin = null, Level = LogLevel.Info, Message = $"Websocket server running on {LibStreamOverlay.Plugins.Plugin.Server.Address}:{LibStreamOverlay.Plugins.Plugin.Server.Port}" });
-                } catch (SocketException e) {
+                } catch (InvalidOperationException e) {
                     LogMessage(null, LogLevel.Error, $"Failed to launch WebSocket server;\n{e.Message}");
                 }
 

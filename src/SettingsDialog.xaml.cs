@@ -53,7 +53,7 @@ namespace StreamOverlay
             Function = 0, Action = 0,
             Text = 1, String = 1, Char = 1,
             Boolean = 2,
-            Number = 3, Float = 3, Double = 3, Byte = 3, Uint8 = 3, Uint16 = 3, Uint32 = 3, Uint64 = 3, SByte = 3, Int8 = 3, Int16 = 3, Int32 = 3, Int64 = 3
+            Number = 3, Single = 3, Double = 3, Byte = 3, Uint8 = 3, UInt16 = 3, UInt32 = 3, UInt64 = 3, SByte = 3, Int8 = 3, Int16 = 3, Int32 = 3, Int64 = 3
         }
 
         /// <summary>
@@ -270,11 +270,11 @@ namespace StreamOverlay
                     }
 
                     //Change precision based on range
-                    var difference = settingSlider.Maximum - settingSlider.Minimum;
                     // Steps scale with the range: for 0 to 200, LargeChange is 20 and SmallChange
-                    // is 2.
-                    settingSlider.LargeChange = difference / 10;
-                    settingSlider.SmallChange = difference / 100;
+                    // is 2. Each bound is divided before subtracting, since the range of a double
+                    // itself overflows to Infinity.
+                    settingSlider.LargeChange = settingSlider.Maximum / 10 - settingSlider.Minimum / 10;
+                    settingSlider.SmallChange = settingSlider.Maximum / 100 - settingSlider.Minimum / 100;
 
                     this.SettingsList.Items.Add(settingSlider);
                     break;
@@ -310,9 +310,9 @@ namespace StreamOverlay
         }
 
         /// <summary>
-        /// Returns the entered value boxed by control kind: string or char, the enum value, a
-        /// double from the slider, or a nullable bool. A PasswordBox falls through to null, and so
-        /// does an unknown name.
+        /// Returns the entered value boxed by control kind: string or char, the password, the enum
+        /// value, the slider's value as the property's own type, or a nullable bool. An unknown
+        /// name gives null.
         /// </summary>
         public object GetSetting(string name)
         {
@@ -327,10 +327,12 @@ namespace StreamOverlay
                 return (cont as TextBox).Text;
             }
 
+            if (cont is PasswordBox)
+                return (cont as PasswordBox).Password;
             if (cont is ComboBox)
                 return ((cont as ComboBox).SelectedItem as ComboBoxItem).Tag;
             if (cont is Slider)
-                return (cont as Slider).Value;
+                return Convert.ChangeType((cont as Slider).Value, (cont.Tag as PropertyInfo).PropertyType);
             if (cont is CheckBox)
                 return (cont as CheckBox).IsChecked;
 
