@@ -120,7 +120,7 @@ namespace StreamOverlay.Tests
         public void SettingsAreTheStaticSettingPropertiesWithTheirCallback()
         {
             Plugin plugin = new Plugin(new CountingPlugin());
-            Assert.Equal(new[] { "Text", "Password" }, plugin.Settings.Select(p => p.Name).OrderByDescending(n => n));
+            Assert.Equal(new[] { "Password", "Text" }, plugin.Settings.Select(p => p.Name).OrderBy(n => n));
             Assert.Equal("Changed", plugin.SettingCallback.Name);
         }
 
