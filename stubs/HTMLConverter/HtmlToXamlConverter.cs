@@ -137,7 +137,7 @@ namespace HTMLConverter
                     break;
                 case "a":
                     inline = new XElement(Xaml + "Hyperlink");
-                    string href = node.GetAttributeValue("href", null);
+                    string href = HtmlEntity.DeEntitize(node.GetAttributeValue("href", null));
                     if (href != null && Uri.IsWellFormedUriString(href, UriKind.RelativeOrAbsolute))
                     {
                         inline.Add(new XAttribute("NavigateUri", href));
