@@ -60,9 +60,8 @@ namespace StreamOverlay
                             authorsrun = new Run() { Text = "\n-  " };
                             authors.Inlines.Add(authorsrun);
                         }
-                        // NavigateUri is built from the raw address, so an Email or Webpage value
-                        // that is not a valid URI makes the Uri constructor throw and the dialog
-                        // fails to open.
+                        // NavigateUri is built from the raw address, so an Email value that is not
+                        // a valid URI makes the Uri constructor throw and the dialog fails to open.
                         Hyperlink href = new Hyperlink(new Run() { Text = a.Email }) { NavigateUri = new Uri("mailto:" + a.Email) };
                         href.RequestNavigate += (_, e) =>
                         {
@@ -81,7 +80,7 @@ namespace StreamOverlay
                             authorsrun = new Run() { Text = "\n-  " };
                             authors.Inlines.Add(authorsrun);
                         }
-                        Hyperlink href = new Hyperlink(new Run() { Text = a.Webpage }) { NavigateUri = new Uri(a.Webpage) };
+                        Hyperlink href = new Hyperlink(new Run() { Text = a.Webpage }) { NavigateUri = new UriBuilder(a.Webpage).Uri };
                         href.RequestNavigate += (_, e) =>
                         {
                             Process.Start(e.Uri.AbsoluteUri);

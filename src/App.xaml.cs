@@ -14,7 +14,7 @@ namespace StreamOverlay
     /// </summary>
     public partial class App : Application
     {
-        internal static String UpdateUriBase = "http://updates.example/Projects/StreamOverlay/";
+        internal static String UpdateUriBase = "https://updates.example/Projects/StreamOverlay/";
         public static Configuration Configuration { get; private set; }
 
         private void Application_Startup(object sender, StartupEventArgs e)
@@ -257,7 +257,7 @@ namespace StreamOverlay
                                 System.IO.File.Move(lpath, lpath + ".old");
                             }
                             UpdateProgress.Report(bw, (int)((float)part++ / (float)total * 100.0f), lpath);
-                            client.DownloadFile(UpdateUriBase + System.Web.HttpUtility.UrlEncode(file), lpath);
+                            client.DownloadFile(UpdateUriBase + string.Join("/", file.Split('/').Select(Uri.EscapeDataString)), lpath);
                         }
                     });
                     return true;
@@ -266,6 +266,10 @@ namespace StreamOverlay
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to check for updates.\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                client.Dispose();
             }
             return false;
         }

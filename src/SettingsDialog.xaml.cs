@@ -182,7 +182,7 @@ namespace StreamOverlay
                             {
                                 Bottom = 8
                             },
-                            Text = property.GetMethod.Invoke(property, null) as string,
+                            Text = property.GetMethod.Invoke(property, null)?.ToString(),
                             ToolTip = setting.Description,
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             Tag = property
@@ -311,8 +311,8 @@ namespace StreamOverlay
 
         /// <summary>
         /// Returns the entered value boxed by control kind: string or char, the password, the enum
-        /// value, the slider's value as the property's own type, or a nullable bool. An unknown
-        /// name gives null.
+        /// value (the current one while nothing is selected), the slider's value as the property's
+        /// own type, or a nullable bool. An unknown name gives null.
         /// </summary>
         public object GetSetting(string name)
         {
@@ -320,17 +320,16 @@ namespace StreamOverlay
 
             if (cont is TextBox)
             {
-                // Indexing Text[0] requires at least one character; an empty field for a char
-                // setting throws here.
+                // An empty field for a char setting gives the null character.
                 if ((cont.Tag as PropertyInfo).PropertyType == typeof(char))
-                    return (cont as TextBox).Text[0];
+                    return (cont as TextBox).Text.FirstOrDefault();
                 return (cont as TextBox).Text;
             }
 
             if (cont is PasswordBox)
                 return (cont as PasswordBox).Password;
             if (cont is ComboBox)
-                return ((cont as ComboBox).SelectedItem as ComboBoxItem).Tag;
+                return ((cont as ComboBox).SelectedItem as ComboBoxItem)?.Tag ?? (cont.Tag as PropertyInfo).GetMethod.Invoke(cont.Tag, null);
             if (cont is Slider)
                 return Convert.ChangeType((cont as Slider).Value, (cont.Tag as PropertyInfo).PropertyType);
             if (cont is CheckBox)
