@@ -240,7 +240,7 @@ namespace StreamOverlay
                         return false;
                     }
 
-                    UpdateProgress.Execute(null, "Updating...", bw =>
+                    var result = UpdateProgress.Execute(null, "Updating...", bw =>
                     {
                         int total = toUpdate.Count;
                         int part = 0;
@@ -260,6 +260,21 @@ namespace StreamOverlay
                             client.DownloadFile(UpdateUriBase + string.Join("/", file.Split('/').Select(Uri.EscapeDataString)), lpath);
                         }
                     });
+                    if (result.OperationFailed)
+                    {
+                        // A failed download puts back every file moved aside, so the next start
+                        // still has a whole program.
+                        foreach (var file in toUpdate)
+                        {
+                            string lpath = file.Replace('/', '\\');
+                            if (System.IO.File.Exists(lpath + ".old"))
+                            {
+                                System.IO.File.Delete(lpath);
+                                System.IO.File.Move(lpath + ".old", lpath);
+                            }
+                        }
+                        throw result.Error;
+                    }
                     return true;
                 }
             }
