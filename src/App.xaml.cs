@@ -116,7 +116,7 @@ namespace StreamOverlay
                     {
                         if (Update(e))
                         {
-                            var type = AppDomain.CurrentDomain.GetAssemblies().Where(item => item.EntryPoint != null)
+                            var assembly = AppDomain.CurrentDomain.GetAssemblies().Where(item => item.EntryPoint != null)
                                 .Select(item => new { item = item, applicationType = item.GetType(item.GetName().Name + ".App", false) })
                                 .Where(a => a.applicationType != null && typeof(Application).IsAssignableFrom(a.applicationType))
                                 .Select(a => a.item).FirstOrDefault();
@@ -124,7 +124,7 @@ namespace StreamOverlay
                             Shutdown();
                             Process.Start(new ProcessStartInfo()
                             {
-                                Arguments = "/C ping 127.0.0.1 -n 2 && \"" + type.Location + "\" --skip-check",
+                                Arguments = "/C ping 127.0.0.1 -n 2 && \"" + assembly.Location + "\" --skip-check",
                                 WindowStyle = ProcessWindowStyle.Hidden,
                                 CreateNoWindow = true,
                                 FileName = "cmd.exe"

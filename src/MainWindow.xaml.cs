@@ -250,15 +250,15 @@ namespace StreamOverlay {
 
                         // System.Timers fires on a worker thread, hence the Dispatcher hop; the
                         // timer stops itself after its first tick.
-                        System.Timers.Timer temp = new System.Timers.Timer(250);
-                        temp.Elapsed += delegate (object _, System.Timers.ElapsedEventArgs ___) {
+                        System.Timers.Timer timer = new System.Timers.Timer(250);
+                        timer.Elapsed += delegate (object _, System.Timers.ElapsedEventArgs ___) {
                             Dispatcher.Invoke(delegate () {
                                 pluginDisplay.IndicatorStatus = StreamOverlay.IndicatorStatus.Disabled;
                             });
 
-                            temp.Stop();
+                            timer.Stop();
                         };
-                        temp.Start();
+                        timer.Start();
                     }
                 };
                 pluginDisplay.SettingsClicked += delegate (object a, RoutedEventArgs __) {
