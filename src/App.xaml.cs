@@ -256,7 +256,7 @@ namespace StreamOverlay
                             {
                                 System.IO.File.Move(lpath, lpath + ".old");
                             }
-                            UpdateProgress.Report(bw, (int)((float)part++ / (float)total * 100.0f), lpath);
+                            UpdateProgress.Report(bw, (int)((float)part++ / total * 100.0f), lpath);
                             client.DownloadFile(UpdateUriBase + string.Join("/", file.Split('/').Select(Uri.EscapeDataString)), lpath);
                         }
                     });

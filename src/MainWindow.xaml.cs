@@ -159,8 +159,7 @@ namespace StreamOverlay {
         }
 
         private void Window_StateChanged(object sender, EventArgs e) {
-            WindowState state = WindowState;
-            switch (state) {
+            switch (WindowState) {
                 case WindowState.Minimized:
                     Hide();
                     break;
